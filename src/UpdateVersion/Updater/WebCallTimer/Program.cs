@@ -117,7 +117,7 @@ namespace UpdateVersion
                     {
                         foreach (string synfile in fileList)
                         {
-                            File.Copy(synfile, targetdir + "\\" + synfile.Substring(synfile.LastIndexOf("\\")), true);
+                            File.Copy(synfile, Path.Combine(targetdir, Path.GetFileName(synfile)), true);
                             if (synfile.ToUpper().EndsWith(".ZIP"))
                             {
                                 isZipFound = true;
