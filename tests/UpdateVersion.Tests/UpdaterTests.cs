@@ -93,5 +93,18 @@ namespace UpdateVersion.Tests
             Assert.True(Run(empty, "x " + empty + " RetailGraph " + url + " true").Item2);
             Assert.Empty(Directory.GetFileSystemEntries(empty));
         }
+
+        [Fact]
+        public void InstallRunsTheInstalledProductsCachedPackageFirst_ThenInstallsAndStartsRetailGraph()
+        {
+            string wmiRepository = NewFolder();
+            Directory.CreateDirectory(wmiRepository + "Win32_Product");
+            File.WriteAllText(wmiRepository + "Win32_Product/RetailGraph", "Caption=RetailGraph\nPackageCache=" + Bin + "Retailgraph.msi\n");
+            string target = NewFolder();
+            string output = Run(target, "\"" + Bin + "\" " + target, wmiRepository).Item1;
+            Assert.Matches("maintenance mode\n.*installed RetailGraph.exe into " + target + "\nRetailGraph started in ", output);
+
+            Assert.StartsWith("Retailgraph.msi: installed", Run(target, "\"" + Bin + "\" " + target, NewFolder()).Item1);
+        }
     }
 }

@@ -26,8 +26,8 @@ namespace UpdateVersion
                 }
                 else
                 {
-                    startuppath = Application.StartupPath + "\\";
-                    targetdir = Application.StartupPath + "\\";
+                    startuppath = Application.StartupPath + Path.DirectorySeparatorChar;
+                    targetdir = Application.StartupPath + Path.DirectorySeparatorChar;
                 }
 
                 #region For HQ Version
