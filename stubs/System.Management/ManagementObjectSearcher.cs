@@ -50,8 +50,12 @@ namespace System.Management
 
         internal ManagementBaseObject(string[] lines)
         {
-            foreach (string line in lines.Where(line => line.Contains("=")))
-                properties[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
+            foreach (string line in lines)
+            {
+                int equals = line.IndexOf('=');
+                if (equals > 0)
+                    properties[line.Substring(0, equals)] = line.Substring(equals + 1);
+            }
         }
 
         public object this[string propertyName]
