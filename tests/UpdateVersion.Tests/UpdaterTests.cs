@@ -31,22 +31,26 @@ namespace UpdateVersion.Tests
         }
 
         // Runs the updater from workingDirectory, pressing OK on each box. Returns what it and the programs
-        // it started printed, and whether the box "Problem occurred during Download." showed.
-        static Tuple<string, bool> Run(string workingDirectory, string arguments, string wmiRepository = "")
+        // it started printed, whether the box "Problem occurred during Download." showed, and whether another box did.
+        static Tuple<string, bool, bool> Run(string workingDirectory, string arguments, string wmiRepository = "")
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Bin + "UpdateVersion.exe\" " + arguments)
             { WorkingDirectory = workingDirectory, UseShellExecute = false, RedirectStandardOutput = true };
             start.EnvironmentVariables["WMI_REPOSITORY"] = wmiRepository;
             Process updater = Process.Start(start);
             var output = updater.StandardOutput.ReadToEndAsync();
-            bool problemShown = false;
+            bool problemShown = false, otherShown = false;
             for (int i = 0; !updater.WaitForExit(500); i++)
             {
                 Assert.True(i < 120, "UpdateVersion did not end");
-                problemShown |= Xdotool("search --onlyvisible --name \"Problem occurred during Download.\"");
+                if (!Xdotool("search --onlyvisible --name ^OK$"))
+                    continue;
+                bool problem = Xdotool("search --onlyvisible --name \"Problem occurred during Download.\"");
+                problemShown |= problem;
+                otherShown |= !problem;
                 Xdotool("key Return");
             }
-            return Tuple.Create(output.Result, problemShown);
+            return Tuple.Create(output.Result, problemShown, otherShown);
         }
 
         // A loose file, and a zip with a file in a subfolder and the two files that a patch leaves out.
@@ -77,17 +81,23 @@ namespace UpdateVersion.Tests
         [Fact]
         public void FtpPatchDownloadsAndExtractsThenStartsTheApp_OrShowsTheProblemWhenNoServerListens()
         {
-            Process server = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p 0 -d " + NewPatch())
+            string patch = NewPatch();
+            Process server = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p 0 -d " + patch)
             { UseShellExecute = false, RedirectStandardError = true });
             Match started;
             while (!(started = Regex.Match(server.StandardError.ReadLine(), @"starting FTP server on 127\.0\.0\.1:(\d+)")).Success) { }
             string url = "ftp://127.0.0.1:" + started.Groups[1].Value;
             string target = NewFolder(true);
-            Tuple<string, bool> run = Run(target, "x " + target + " RetailGraph " + url + " true");
+            Tuple<string, bool, bool> run = Run(NewFolder(), "x " + target + " RetailGraph " + url + " true");
+            AssertPatched(target, run.Item1);
+            Assert.True(!run.Item2 && run.Item3);
+
+            // A listed subfolder can't be downloaded: the problem shows, and no success after it.
+            Directory.CreateDirectory(patch + "sub");
+            run = Run(NewFolder(), "x " + NewFolder() + " RetailGraph " + url + " true");
             server.Kill();
             server.WaitForExit();
-            AssertPatched(target, run.Item1);
-            Assert.False(run.Item2);
+            Assert.True(run.Item2 && !run.Item3);
 
             string empty = NewFolder();
             Assert.True(Run(empty, "x " + empty + " RetailGraph " + url + " true").Item2);

@@ -73,6 +73,7 @@ namespace UpdateVersion
                 string ftppath = "";
                 bool isFtp = false;
                 bool isZipFound=false;
+                bool isDownloaded = true;
                 String zipFile = "";
                 if (args.Length > 0)
                 {
@@ -91,11 +92,11 @@ namespace UpdateVersion
                     {
                         foreach (string synfile in fileList)
                         {
-                            DownloadFile(synfile, targetdir, "", "", ftppath);
+                            isDownloaded &= DownloadFile(synfile, targetdir, "", "", ftppath);
                             if (synfile.ToUpper().EndsWith(".ZIP"))
                             {
                                 isZipFound = true;
-                                zipFile = synfile;
+                                zipFile = targetdir + synfile;
                             }
                         }
                         if (isZipFound)
@@ -106,7 +107,8 @@ namespace UpdateVersion
                             c1zipfile.Entries.ExtractFolder(targetdir);                          
 
                         }
-                        MessageBox.Show("Patch Downloaded and Installed Successfully");
+                        if (isDownloaded)
+                            MessageBox.Show("Patch Downloaded and Installed Successfully");
                     }
                    
                 }
