@@ -89,15 +89,14 @@ namespace UpdateVersion.Tests
             string url = "ftp://127.0.0.1:" + started.Groups[1].Value;
             string target = NewFolder(true);
             Tuple<string, bool, bool> run = Run(NewFolder(), "x " + target + " RetailGraph " + url + " true");
-            AssertPatched(target, run.Item1);
-            Assert.True(!run.Item2 && run.Item3);
-
             // A listed subfolder can't be downloaded: the problem shows, and no success after it.
             Directory.CreateDirectory(patch + "sub");
-            run = Run(NewFolder(), "x " + NewFolder() + " RetailGraph " + url + " true");
+            Tuple<string, bool, bool> withSubfolder = Run(NewFolder(), "x " + NewFolder() + " RetailGraph " + url + " true");
             server.Kill();
             server.WaitForExit();
-            Assert.True(run.Item2 && !run.Item3);
+            AssertPatched(target, run.Item1);
+            Assert.True(!run.Item2 && run.Item3);
+            Assert.True(withSubfolder.Item2 && !withSubfolder.Item3);
 
             string empty = NewFolder();
             Assert.True(Run(empty, "x " + empty + " RetailGraph " + url + " true").Item2);
