@@ -181,10 +181,10 @@ namespace UpdateVersion
         {
             try
             {
-                int idex = FileName.LastIndexOf("\\");
-                if (idex > 0)
+                int index = FileName.LastIndexOf("\\");
+                if (index > 0)
                 {
-                    FileName = FileName.Substring(idex + 1);
+                    FileName = FileName.Substring(index + 1);
                 }
                 System.Net.WebClient Client = new System.Net.WebClient();
                 NetworkCredential ntcredential = new NetworkCredential(UserName, Password);
