@@ -187,9 +187,7 @@ namespace UpdateVersion
                     FileName = FileName.Substring(index + 1);
                 }
                 System.Net.WebClient Client = new System.Net.WebClient();
-                NetworkCredential ntcredential = new NetworkCredential(UserName, Password);
-               
-                Client.Credentials = ntcredential;              
+                Client.Credentials = new NetworkCredential(UserName, Password);
                 Client.DownloadFile(FtpPath + "/" + FileName, DestPath + FileName);
             }
             catch (WebException ex)
